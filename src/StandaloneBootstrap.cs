@@ -27,7 +27,8 @@ internal static class StandaloneBootstrap
 
     // Do not proxy or copy this exe without replacing this key or re-signing the manifest.
     private const string Domain = "launcher.game-host.example";
-    private const string Key = "<RSAKeyValue><Modulus>vy9+X4iPDv/jQqVaJ3Pf/EwMwQRV7xbkX+zEUGngFvxsUkkbg1lanciVrbyXv7u+24bpm/ARYU5X84hcYPXSZunveEaM0t3LNxT4Ggf1L4jpXpqpgye2Uej75XiBon+/msufG0QnN49QE15IKdiiBZDnt7416VEt7yRAl5Avygu/eUtaKskTTMynIGjt61U9WxutekOlvJCUfx3TOUc1NGTIZBCmk6bBvBeP62oggnMOSPCgYdL39pA6cgb1b3LVX/ddHO4j7K2RJvp9q3dBN02jvcEw9A0Tntb9Q1p8mLOssk1WMXJnXEX5Wrf1FLFDlD9h7dR5eIxDehQLYdwsMw==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+    private static readonly string Key = Environment.GetEnvironmentVariable("BOOTSTRAP_MANIFEST_KEY") ?? "<RSAKeyValue><Modulus>vy9+X4iPDv/jQqVaJ3Pf/EwMwQRV7xbkX+zEUGngFvxsUkkbg1lanciVrbyXv7u+24bpm/ARYU5X84hcYPXSZunveEaM0t3LNxT4Ggf1L4jpXpqpgye2Uej75XiBon+/msufG0QnN49QE15IKdiiBZDnt7416VEt7yRAl5Avygu/eUtaKskTTMynIGjt61U9WxutekOlvJCUfx3TOUc1NGTIZBCmk6bBvBeP62oggnMOSPCgYdL39pA6cgb1b3LVX/ddHO4j7K2RJvp9q3dBN02jvcEw9A0Tntb9Q1p8mLOssk1WMXJnXEX5Wrf1FLFDlD9h7dR5eIxDehQLYdwsMw==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+    private static readonly string HomeServer = Environment.GetEnvironmentVariable("BOOTSTRAP_HOME_SERVER") ?? "192.168.1.120";
     private static bool lan;
     private static bool quiet;
     private static bool cancelled;
@@ -150,7 +151,7 @@ internal static class StandaloneBootstrap
                     File.WriteAllText(hosts,
                         "127.0.0.1 localhost\n" +
                         "::1 localhost\n" +
-                        "192.168.1.120 launcher.game-host.example play.game-host.example\n",
+                        HomeServer + " launcher.game-host.example play.game-host.example\n",
                         System.Text.Encoding.ASCII);
                     javaOptions += " -Djdk.net.hosts.file=\"" + hosts + "\"";
                 }
@@ -268,7 +269,7 @@ internal static class StandaloneBootstrap
             {
                 // The connection attempt waits at most 700 ms, so an unreachable host only briefly
                 // delays start-up.
-                IAsyncResult connect = client.BeginConnect("192.168.1.120", 443, null, null);
+                IAsyncResult connect = client.BeginConnect(HomeServer, 443, null, null);
                 using (WaitHandle wait = connect.AsyncWaitHandle)
                     if (!wait.WaitOne(700)) return false;
                 client.EndConnect(connect);
@@ -291,7 +292,7 @@ internal static class StandaloneBootstrap
         if (string.IsNullOrEmpty(path) || !Regex.IsMatch(path, "^[A-Za-z0-9_+./-]+$") ||
             path.StartsWith("/") || path.Contains(".."))
             throw new InvalidDataException("Invalid download path.");
-        HttpWebRequest request = (HttpWebRequest)WebRequest.Create((lan ? "https://192.168.1.120/" : "https://" + Domain + "/") + path);
+        HttpWebRequest request = (HttpWebRequest)WebRequest.Create((lan ? "https://" + HomeServer + "/" : "https://" + Domain + "/") + path);
         // The Host header keeps the public name when the request goes to the LAN address.
         request.Host = Domain;
         // Redirects are rejected, so every file comes from the chosen host.
