@@ -8,11 +8,12 @@ out=$PWD/stubs/out
 sha=$(sha256sum "$out/www/Launcher.jar" | cut -d' ' -f1)
 passed=0 failed=0
 
-# boot DIR ARGS...: the install alone, with a report, as a script or installer runs it.
-boot() { local dir=$1; shift; stubs/run mono "$exe" --prepare-only --report "$dir/r.json" --data-dir "$dir" "$@"; }
+# boot DIR: the install alone, with a report.
+boot() { stubs/run mono "$exe" --prepare-only --report "$1/r.json" --data-dir "$1"; }
 
-# windowed DIR [SETUP]: the program with its window under Xvfb; SETUP runs first in the same
-# namespace, and each message box that shows is answered with Return until the program ends.
+# windowed DIR [BEFORE [AFTER]]: the program with its window under Xvfb, BEFORE run before it starts
+# and AFTER once it has, in the same namespace; each message box that shows is answered with Return
+# until the program ends.
 windowed() {
     stubs/run xvfb-run -a bash -c '
         eval "$2"
@@ -28,7 +29,7 @@ windowed() {
 # www: a copy of the stand-in server's files, served in place of them.
 www() { rm -rf "$work/www"; cp -r "$out/www" "$work/www"; export STUB_WWW=$work/www; }
 
-# fails DIR MESSAGE: exit 1 (as $?), the report holds MESSAGE, bootstrap-error.txt the stack.
+# fails DIR MESSAGE: exit 1 (as $code), the report holds MESSAGE, bootstrap-error.txt the stack.
 fails() {
     [ "$code" = 1 ]
     grep -qF "{\"error\":\"$2\",\"errorLog\":\"$1/bootstrap-error.txt\"}" "$1/r.json"
