@@ -187,7 +187,10 @@ internal static class StandaloneBootstrap
                 psi.EnvironmentVariables.Remove("JAVA_TOOL_OPTIONS");
                 psi.EnvironmentVariables.Remove("_JAVA_OPTIONS");
                 string log = Path.Combine(dataDir, "launcher-startup.log");
-                using (StreamWriter writer = new StreamWriter(log, false, System.Text.Encoding.UTF8))
+                // FileShare.ReadWrite lets a later bootstrap open the log while this launcher still
+                // writes to it.
+                using (StreamWriter writer = new StreamWriter(new FileStream(log, FileMode.Create,
+                    FileAccess.Write, FileShare.ReadWrite), System.Text.Encoding.UTF8))
                 using (Process child = Process.Start(psi))
                 {
                     // Output and error events arrive on separate threads. The lock keeps their
