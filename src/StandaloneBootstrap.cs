@@ -104,7 +104,7 @@ internal static class StandaloneBootstrap
                         ValidateRuntime(Path.Combine(staging, manifest.runtimeRoot), manifest.runtimeVersion);
                         // installed is the runtimeVersion folder, and the whole staging folder
                         // becomes it, so the archive's top-level folder must be named runtimeRoot
-                        // for javaw.exe to land where the check at 86 looks.
+                        // for javaw.exe to land where the check above looks.
                         string installed = Path.GetDirectoryName(runtimeDir);
                         Directory.CreateDirectory(Path.GetDirectoryName(installed));
                         // Reaching this point means javaw.exe was missing, so an existing version
